@@ -91,6 +91,14 @@ namespace NationalInstruments.ReferenceDesignLibraries.Methods
     }
 
     /// <summary>
+    /// This method sets the measured power used by the initiate variants that take no power.
+    /// </summary>
+    public void ConfigureMeasuredPower(Double measuredPower_dBm)
+    {
+      CrossCorrelationEvmInterop.CrossCorrelationEvmIPSetMeasuredPower(Handle, measuredPower_dBm);
+    }
+
+    /// <summary>
     /// This method fetches the RMS EVM measurement.
     /// </summary>
     /// <returns>Fetch RMS EVM measurement result.</returns>

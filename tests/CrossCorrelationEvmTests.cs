@@ -7,13 +7,11 @@ namespace NationalInstruments.ReferenceDesignLibraries.Methods.Tests
 {
   public class CrossCorrelationEvmTests
   {
-    private class LoopConditionProbe : CrossCorrelationEvm { }
-
     [Fact]
     public void LoopConditionHoldsOnlyOnTheSixthConsecutiveSettledCall()
     {
       // SetLoopCondition needs no engine, so the constructor that opens a session is not run.
-      var evm = (CrossCorrelationEvm)RuntimeHelpers.GetUninitializedObject(typeof(LoopConditionProbe));
+      var evm = (CrossCorrelationEvm)RuntimeHelpers.GetUninitializedObject(typeof(CrossCorrelationEvmWlan));
       var settled = new Double[] { 5, 5, 5, 5, 5, 5, 5, 5, 5.1, 5.2 };
       var unsettled = new Double[] { 5, 5, 5, 5, 5, 5, 5, 5, 3, 7 };
 
