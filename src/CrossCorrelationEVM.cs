@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using NationalInstruments.ReferenceDesignLibraries.Methods.Interop;
 
 namespace NationalInstruments.ReferenceDesignLibraries.Methods
@@ -71,7 +72,7 @@ namespace NationalInstruments.ReferenceDesignLibraries.Methods
     {
       // The returned handle is a block of unmanaged memory holding the engine's session handle,
       // not the session handle itself.
-      Handle = CrossCorrelationEvmInterop.CrossCorrelationEvmIPInitialize($"Cross_Correlation_{++_sessionCounter}");
+      Handle = CrossCorrelationEvmInterop.CrossCorrelationEvmIPInitialize($"Cross_Correlation_{Interlocked.Increment(ref _sessionCounter)}");
       _numConsecutiveSettled = 0;
 
       // Handles from unmanaged allocation are normally unique, so the increment only runs if a
