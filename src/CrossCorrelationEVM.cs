@@ -128,10 +128,10 @@ namespace NationalInstruments.ReferenceDesignLibraries.Methods
       var last20Percent = (Int32)(Math.Floor(xcEvmTrace.Count() / 5d));
       // With fewer than five points, last20Percent is zero and the deviation is taken over an
       // empty sequence; the count check below keeps that from counting as settled.
-      var prev20PercentOfTrace = Utilities.StandardDeviation(xcEvmTrace.Skip(xcEvmTrace.Count() - last20Percent).Take(last20Percent));
+      var last20PercentStandardDeviation = Utilities.StandardDeviation(xcEvmTrace.Skip(xcEvmTrace.Count() - last20Percent).Take(last20Percent));
 
       // success is pointless if there is no standard deviation, or if the trace just started
-      if ((prev20PercentOfTrace <= threshold) && (prev20PercentOfTrace != 0) && (xcEvmTrace.Count() >= 5))
+      if ((last20PercentStandardDeviation <= threshold) && (last20PercentStandardDeviation != 0) && (xcEvmTrace.Count() >= 5))
       {
         // Post-increment means six consecutive settled calls are needed before this returns true:
         // the counter must already be 5 when compared.
